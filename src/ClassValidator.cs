@@ -58,7 +58,6 @@ namespace Selretec.Validator
         public static string isAuthorized()
         {
             string keyAssemblyPath = string.Empty, strTempPath = string.Empty;
-            Assembly assm = Assembly.GetExecutingAssembly();
 
             exePath = Assembly.GetEntryAssembly().Location;                                     // Current execution path
             // The entry program is signed and read through a copy under a fixed name, and any
@@ -83,7 +82,6 @@ namespace Selretec.Validator
         {
             requestType = type;
             string keyAssemblyPath = string.Empty, strTempPath = string.Empty;
-            Assembly assm = Assembly.GetExecutingAssembly();
 
             exePath = Assembly.GetEntryAssembly().Location;                                     // Current execution path
             // The copy goes beside the program rather than in the temp folder, so that folder must
@@ -151,8 +149,7 @@ namespace Selretec.Validator
                             return string.Empty;
                     }
 
-                    StringBuilder strReturn = new StringBuilder();
-                    strReturn = Selretec.Validator.Helper.Serialization.XMLSerialize(productObj);
+                    StringBuilder strReturn = Serialization.XMLSerialize(productObj);
                     sb.Append("\n\nSelretec.Validator.Helper.Serialization.XMLSerialize:" + strReturn);
                     // ASCII turns any non-ASCII character in the names into '?' before encoding.
                     byte[] _bytes = Encoding.ASCII.GetBytes(strReturn.ToString());

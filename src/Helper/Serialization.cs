@@ -35,9 +35,8 @@ namespace Selretec.Validator.Helper
                     // The type comes from the runtime value, so a null list throws here and an
                     // empty builder is returned.
                     var serializer = new XmlSerializer(lstInput.GetType());
-                    serializer.Serialize(textWriter, (List<ProductInfo>)lstInput);
-                    string output = (textWriter.GetStringBuilder()).ToString();
-                    strSerializedString.Append(output);
+                    serializer.Serialize(textWriter, lstInput);
+                    strSerializedString.Append(textWriter.ToString());
                 }
                 return strSerializedString;
             }
@@ -57,11 +56,10 @@ namespace Selretec.Validator.Helper
                     // A null input throws at GetType and yields an empty builder, which callers
                     // then encode as an empty request.
                     var serializer = new XmlSerializer(lstInput.GetType());
-                    serializer.Serialize(textWriter, (ProductInfo)lstInput);
+                    serializer.Serialize(textWriter, lstInput);
                     // StringWriter reports UTF-16, so the XML declaration says utf-16 even though
                     // the text is later encoded as ASCII.
-                    string output = (textWriter.GetStringBuilder()).ToString();
-                    strSerializedString.Append(output);
+                    strSerializedString.Append(textWriter.ToString());
                 }
                 sbLog.Append("Serialized class return string:" + strSerializedString.ToString());
                 return strSerializedString;
