@@ -57,7 +57,7 @@ namespace Selretec.Validator
         /// <returns> It returns the xml string. It needs to be sent to the licenser to check the validity of the conductor. </returns>
         public static string isAuthorized()
         {
-            string keyAssemblyPath = string.Empty, strTempPath = string.Empty;
+            string xmlRequest = string.Empty, strTempPath = string.Empty;
 
             exePath = Assembly.GetEntryAssembly().Location;                                     // Current execution path
             // The entry program is signed and read through a copy under a fixed name, and any
@@ -69,9 +69,9 @@ namespace Selretec.Validator
 
             // Returns an empty string when the entry program's certificate is missing, expired or
             // unreadable, or when any step fails.
-            keyAssemblyPath = getX509Certificate(strTempPath);
+            xmlRequest = getX509Certificate(strTempPath);
             deleteIfExist(strTempPath);
-            return keyAssemblyPath;
+            return xmlRequest;
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace Selretec.Validator
         public static object isAuthorized(int type)
         {
             requestType = type;
-            string keyAssemblyPath = string.Empty, strTempPath = string.Empty;
+            string xmlRequest = string.Empty, strTempPath = string.Empty;
 
             exePath = Assembly.GetEntryAssembly().Location;                                     // Current execution path
             // The copy goes beside the program rather than in the temp folder, so that folder must
@@ -90,10 +90,10 @@ namespace Selretec.Validator
             deleteIfExist(strTempPath);
             System.IO.File.Copy(exePath, strTempPath);
 
-            keyAssemblyPath = getX509Certificate(strTempPath);
+            xmlRequest = getX509Certificate(strTempPath);
             deleteIfExist(strTempPath);
             sb.Append("\nFinally returning from ValidatorDLL.");
-            return keyAssemblyPath;
+            return xmlRequest;
         }
         /// <summary>
         ///     This temp bioApp.Exe helps us to create and serialize the required xml string for license validation.

@@ -46,7 +46,7 @@ namespace Selretec.Validator.Helper
             }
         }
 
-        public static System.Text.StringBuilder XMLSerialize(ProductInfo lstInput)
+        public static System.Text.StringBuilder XMLSerialize(ProductInfo productInfo)
         {
             StringBuilder strSerializedString = new StringBuilder();
             try
@@ -55,8 +55,8 @@ namespace Selretec.Validator.Helper
                 {
                     // A null input throws at GetType and yields an empty builder, which callers
                     // then encode as an empty request.
-                    var serializer = new XmlSerializer(lstInput.GetType());
-                    serializer.Serialize(textWriter, lstInput);
+                    var serializer = new XmlSerializer(productInfo.GetType());
+                    serializer.Serialize(textWriter, productInfo);
                     // StringWriter reports UTF-16, so the XML declaration says utf-16 even though
                     // the text is later encoded as ASCII.
                     strSerializedString.Append(textWriter.ToString());
