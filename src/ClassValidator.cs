@@ -63,7 +63,7 @@ namespace Selretec.Validator
             // The entry program is signed and read through a copy under a fixed name, and any
             // earlier copy is removed first because File.Copy without overwrite throws when the
             // target exists.
-            strTempPath = System.IO.Path.GetTempPath() + "bioApp.exe";                                   // Copy () to the temporary path
+            strTempPath = System.IO.Path.GetTempPath() + "bioApp.exe";                                   // Copy the program to the temporary path
             deleteIfExist(strTempPath);
             System.IO.File.Copy(exePath, strTempPath);
 
@@ -86,7 +86,7 @@ namespace Selretec.Validator
             exePath = Assembly.GetEntryAssembly().Location;                                     // Current execution path
             // The copy goes beside the program rather than in the temp folder, so that folder must
             // be writable.
-            strTempPath = System.IO.Path.GetDirectoryName(exePath) + @"\bioApp.exe";                                   // Copy () to the executable's folder
+            strTempPath = System.IO.Path.GetDirectoryName(exePath) + @"\bioApp.exe";                                   // Copy the program to its own folder
             deleteIfExist(strTempPath);
             System.IO.File.Copy(exePath, strTempPath);
 
