@@ -108,7 +108,7 @@ namespace Selretec.Validator
                     System.IO.File.Delete(strTempPath);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -238,7 +238,7 @@ namespace Selretec.Validator
                     strEncodedHashValue = Convert.ToBase64String(_bytesHashValue);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return strEncodedHashValue;

@@ -40,7 +40,7 @@ namespace Selretec.Validator.Helper
                 }
                 return strSerializedString;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return strSerializedString;
             }
